@@ -1,0 +1,137 @@
+using System.Diagnostics;
+using System.Net.Http;
+using System.Net.Http.Json;
+
+namespace Launcher.Services;
+
+public class AuthService : IAuthService
+{
+    /// <summary>
+    /// Opened in the default browser; the site hands back a code that ExchangeCodeAsync trades for
+    /// a session.
+    /// </summary>
+    private const string LoginUrl = "https://portal.example/?launcher=connect";
+    private const string ExchangeUrl = "https://auth.example/functions/v1/exchange-launcher-code";
+    private const string ValidateSessionUrl = "https://auth.example/functions/v1/validate-launcher-session";
+    private const string RevokeSessionUrl = "https://auth.example/functions/v1/revoke-launcher-session";
+
+    /// <summary>
+    /// One client per service instance with a 10 second timeout; a timeout surfaces as an exception
+    /// and becomes "network_error".
+    /// </summary>
+    private readonly HttpClient _httpClient = new()
+    {
+        Timeout = TimeSpan.FromSeconds(10)
+    };
+    public void OpenLoginPage()
+    {
+        Process.Start(new ProcessStartInfo
+        {
+            FileName = LoginUrl,
+            UseShellExecute = true
+        });
+    }
+
+    /// <summary>
+    /// Never throws: a null body gives "server_error", any exception gives "network_error".
+    /// </summary>
+    public async Task<LauncherAuthResponse> ExchangeCodeAsync(string code)
+    {
+        try
+        {
+            var response = await _httpClient.PostAsJsonAsync(ExchangeUrl, new
+            {
+                code
+            });
+
+            // The body is read regardless of HTTP status, so error replies are expected to carry
+            // ok and reason as JSON.
+            var result = await response.Content.ReadFromJsonAsync<LauncherAuthResponse>();
+
+            return result ?? new LauncherAuthResponse
+            {
+                Ok = false,
+                Reason = "server_error"
+            };
+        }
+        catch
+        {
+            return new LauncherAuthResponse
+            {
+                Ok = false,
+                Reason = "network_error"
+            };
+        }
+    }
+    
+    public async Task<LauncherAuthResponse> ValidateSessionAsync(string token)
+    {
+        // A blank token is rejected locally without a request, with the same reason the server
+        // uses so callers delete it.
+        if (string.IsNullOrWhiteSpace(token))
+        {
+            return new LauncherAuthResponse
+            {
+                Ok = false,
+                Reason = "invalid_session"
+            };
+        }
+
+        try
+        {
+            var response = await _httpClient.PostAsJsonAsync(ValidateSessionUrl, new
+            {
+                session_token = token
+            });
+
+            var result = await response.Content.ReadFromJsonAsync<LauncherAuthResponse>();
+
+            return result ?? new LauncherAuthResponse
+            {
+                Ok = false,
+                Reason = "server_error"
+            };
+        }
+        catch
+        {
+            return new LauncherAuthResponse
+            {
+                Ok = false,
+                Reason = "network_error"
+            };
+        }
+    }
+
+    /// <summary>
+    /// A blank token counts as already revoked; any failure, non-success status or missing ok
+    /// returns false.
+    /// </summary>
+    public async Task<bool> RevokeSessionAsync(string token)
+    {
+        try
+        {
+            if (string.IsNullOrWhiteSpace(token))
+            {
+                return true;
+            }
+
+            var response = await _httpClient.PostAsJsonAsync(RevokeSessionUrl, new
+            {
+                session_token = token
+            });
+
+            if (!response.IsSuccessStatusCode)
+            {
+                return false;
+            }
+
+            var result = await response.Content.ReadFromJsonAsync<LauncherSimpleResponse>();
+
+            return result?.Ok ?? false;
+        }
+        catch
+        {
+            return false;
+        }
+    }
+}

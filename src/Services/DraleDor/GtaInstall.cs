@@ -1,0 +1,11 @@
+namespace Launcher.Services.DraleDor;
+
+/// <summary>Найденная папка с базовой игрой GTA V (обычно корень, где лежит <c>GTA5.exe</c>).</summary>
+public sealed record GtaInstall(string Directory, string Source, string Version)
+{
+    public string ExePath => Path.Combine(Directory, "GTA5.exe");
+    /// <summary>
+    /// Exact string match, so any other build, newer ones included, counts as unsupported.
+    /// </summary>
+    public bool IsSupportedVersion => Version == "1.0.3889.0";
+}
