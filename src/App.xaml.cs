@@ -111,6 +111,7 @@ namespace Launcher
             // Only the services needed for the update check are built first; the rest are built
             // only when no update was applied.
             SettingsService = new SettingsService();
+            SettingsService.Load();
             ServerListService = new ServerListService();
             UpdateService = new UpdateService();
 
@@ -119,7 +120,7 @@ namespace Launcher
             {
                 // Any failure of the check counts as "no update" so the launcher still starts
                 // offline.
-                updateAvailable = await UpdateService.CheckForUpdatesAsync();
+                updateAvailable = SettingsService.Current.AutoCheckUpdates && await UpdateService.CheckForUpdatesAsync();
             }
             catch
             {
@@ -127,6 +128,9 @@ namespace Launcher
 
             if (updateAvailable)
             {
+                // The update window reads only theme keys, and MainWindow, which applies the theme,
+                // is not created yet.
+                ThemeManager.ApplyTheme(Resources, SettingsService.Current.IsDarkTheme);
                 var progressWindow = new UpdateProgressWindow();
                 progressWindow.Show();
                 try
@@ -160,9 +164,6 @@ namespace Launcher
                         ? LauncherSessionService?.CurrentUser?.Nickname
                         : gameName;
                 });
-            // Loaded after the update step, yet MainWindow reads the theme from it, so this must
-            // stay before the window is created.
-            SettingsService.Load();
             BackendAccountService = new BackendAccountService();
 
             var mainWindow = new MainWindow();

@@ -11,9 +11,9 @@ public class AuthService : IAuthService
     /// a session.
     /// </summary>
     private const string LoginUrl = "https://portal.example/?launcher=connect";
-    private const string ExchangeUrl = "https://auth.example/functions/v1/exchange-launcher-code";
-    private const string ValidateSessionUrl = "https://auth.example/functions/v1/validate-launcher-session";
-    private const string RevokeSessionUrl = "https://auth.example/functions/v1/revoke-launcher-session";
+    private readonly string ExchangeUrl;
+    private readonly string ValidateSessionUrl;
+    private readonly string RevokeSessionUrl;
 
     /// <summary>
     /// One client per service instance with a 10 second timeout; a timeout surfaces as an exception
@@ -23,6 +23,17 @@ public class AuthService : IAuthService
     {
         Timeout = TimeSpan.FromSeconds(10)
     };
+
+    /// <summary>
+    /// The three function URLs are built from the functions' base address.
+    /// </summary>
+    public AuthService(string functionsBaseUrl = "https://auth.example/functions/v1")
+    {
+        ExchangeUrl = functionsBaseUrl + "/exchange-launcher-code";
+        ValidateSessionUrl = functionsBaseUrl + "/validate-launcher-session";
+        RevokeSessionUrl = functionsBaseUrl + "/revoke-launcher-session";
+    }
+
     public void OpenLoginPage()
     {
         Process.Start(new ProcessStartInfo

@@ -9,9 +9,15 @@ public class ServerProcessService : IServerProcessService
 {
     public bool IsRunning(string exePath)
     {
-        // Matches by file name only, so any process with that name counts, whatever its path.
+        // Candidates come by file name; only one started from this very path counts. A process
+        // whose path can't be read (another user's, elevated) does not match.
         string exeName = Path.GetFileNameWithoutExtension(exePath);
-        return Process.GetProcessesByName(exeName).Length > 0;
+        string fullPath = Path.GetFullPath(exePath);
+        return Process.GetProcessesByName(exeName).Any(p =>
+        {
+            try { return string.Equals(p.MainModule?.FileName, fullPath, StringComparison.OrdinalIgnoreCase); }
+            catch { return false; }
+        });
     }
 
     public async Task<bool> EnsureRunningAsync(string exePath, string workingDirectory = null, int startupWaitMs = 3000)
@@ -32,7 +38,7 @@ public class ServerProcessService : IServerProcessService
             return false;
         }
 
-        // After the wait the result only says a process with that name exists, not that it is
+        // After the wait the result only says a process from that path exists, not that it is
         // ready.
         await Task.Delay(startupWaitMs);
         return IsRunning(exePath);

@@ -31,7 +31,11 @@ public class ServerListViewModel : BaseViewModel
     public bool IsLaunching
     {
         get => _isLaunching;
-        set => SetField(ref _isLaunching, value);
+        set
+        {
+            SetField(ref _isLaunching, value);
+            LaunchCommand.RaiseCanExecuteChanged();
+        }
     }
 
     public string? StatusMessage
@@ -75,8 +79,6 @@ public class ServerListViewModel : BaseViewModel
             return;
         }
 
-        // IsLaunching does not re-query LaunchCommand, so the button state may only refresh on the
-        // next selection change.
         IsLaunching = true;
         StatusMessage = null;
 

@@ -8,10 +8,6 @@ using System.Text.RegularExpressions;
 
 namespace Launcher.Services.DraleDor;
 
-public enum ModsSyncStatus { NoMods, UpToDate, Updated, ManifestUnavailable, Disabled }
-
-public sealed record ModsSyncResult(ModsSyncStatus Status, int Files, long Bytes);
-
 /// <summary>
 /// Синхронизация модов сервера: сервер отдаёт манифест и файлы по адресу из MODS_SERVER
 /// (или по адресу игры), лаунчер сравнивает по SHA-256 и докачивает только то, чего нет.
@@ -221,9 +217,8 @@ public sealed class DraleDorModsSync
     {
         using var doc = JsonDocument.Parse(json);
         var root = doc.RootElement;
-        // A "format" that is not a number makes GetInt32 throw rather than return the error
-        // message.
-        if (!root.TryGetProperty("format", out var fmt) || fmt.GetInt32() != 1)
+        if (!root.TryGetProperty("format", out var fmt) || fmt.ValueKind != JsonValueKind.Number ||
+            !fmt.TryGetInt32(out var format) || format != 1)
             throw new DraleDorException("Список модов в неизвестном формате — обновите лаунчер.");
         var digest = root.TryGetProperty("digest", out var dg) ? dg.GetString() ?? "" : "";
         var files = new List<ModFile>();

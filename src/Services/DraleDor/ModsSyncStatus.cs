@@ -11,5 +11,6 @@ public enum ModsSyncStatus
     /// <summary>
     /// Distinct from NoMods, because here the manifest itself could not be read.
     /// </summary>
-    ManifestUnavailable
+    ManifestUnavailable,
+    Disabled
 }
