@@ -58,7 +58,18 @@ namespace Launcher
 
         private void LoginButton_Click(object sender, RoutedEventArgs e)
         {
-            App.AuthService.OpenLoginPage();
+            try
+            {
+                App.AuthService.OpenLoginPage();
+            }
+            catch (Exception ex)
+            {
+                ThemedDialog.Show(
+                    "Не удалось открыть ссылку.\n" + ex.Message,
+                    "BRIRELIO",
+                    MessageBoxButton.OK,
+                    MessageBoxImage.Error);
+            }
         }
 
         private void LogoutButton_Click(object sender, RoutedEventArgs e)

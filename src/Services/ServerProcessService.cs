@@ -47,12 +47,16 @@ public class ServerProcessService : IServerProcessService
     public void Stop(string exePath)
     {
         string exeName = Path.GetFileNameWithoutExtension(exePath);
+        string fullPath = Path.GetFullPath(exePath);
         foreach (var proc in Process.GetProcessesByName(exeName))
         {
             try
             {
-                // Asks for a graceful close first and kills only if the process is still alive
-                // after three seconds; errors per process are ignored.
+                // Only a process started from this very path is stopped, as in IsRunning. Asks for
+                // a graceful close first and kills only if the process is still alive after three
+                // seconds; errors per process are ignored.
+                if (!string.Equals(proc.MainModule?.FileName, fullPath, StringComparison.OrdinalIgnoreCase))
+                    continue;
                 proc.CloseMainWindow();
                 if (!proc.WaitForExit(3000))
                     proc.Kill();

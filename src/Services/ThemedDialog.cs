@@ -40,7 +40,7 @@ namespace Launcher.Services
             // A hidden or minimised main window would make CenterOwner place the dialog off
             // screen, so the dialog then goes without an owner and gets its own taskbar entry
             // instead.
-            if (owner?.IsVisible != true) owner = null;
+            if (owner?.IsVisible != true || owner.WindowState == WindowState.Minimized) owner = null;
 
             // AllowsTransparency requires WindowStyle.None and a transparent background; the 12 px
             // card margin leaves room for the drop shadow inside the window bounds.

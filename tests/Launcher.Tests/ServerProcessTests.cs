@@ -16,6 +16,8 @@ public class ServerProcessTests
             Assert.True(await service.EnsureRunningAsync(exe, workDir, startupWaitMs: 1000));
             Assert.True(service.IsRunning(exe));
             Assert.False(service.IsRunning(Path.Combine(workDir, "StubServer")));
+            service.Stop(Path.Combine(workDir, "StubServer"));
+            Assert.True(service.IsRunning(exe));
         }
         finally
         {
