@@ -321,7 +321,7 @@ namespace Launcher
             // A null result is reported as "unknown"; unlisted reasons are shown raw so new server
             // codes remain visible.
             var reason = authResult?.Reason ?? "unknown";
-            var message2 = reason switch
+            var errorMessage = reason switch
             {
                 "invalid_code" => "Код авторизации недействителен.",
                 "expired_code" => "Код авторизации истёк. Попробуйте подключить лаунчер ещё раз.",
@@ -333,7 +333,7 @@ namespace Launcher
                 _ => "Авторизация не выполнена.\nПричина: " + reason
             };
 
-            MessageBox.Show(message2, "BRIRELIO Auth", MessageBoxButton.OK, MessageBoxImage.Error);
+            MessageBox.Show(errorMessage, "BRIRELIO Auth", MessageBoxButton.OK, MessageBoxImage.Error);
         }
 
         /// <summary>

@@ -11,9 +11,9 @@ public class AuthService : IAuthService
     /// a session.
     /// </summary>
     private const string LoginUrl = "https://portal.example/?launcher=connect";
-    private readonly string ExchangeUrl;
-    private readonly string ValidateSessionUrl;
-    private readonly string RevokeSessionUrl;
+    private readonly string _exchangeUrl;
+    private readonly string _validateSessionUrl;
+    private readonly string _revokeSessionUrl;
 
     /// <summary>
     /// One client per service instance with a 10 second timeout; a timeout surfaces as an exception
@@ -29,9 +29,9 @@ public class AuthService : IAuthService
     /// </summary>
     public AuthService(string functionsBaseUrl = "https://auth.example/functions/v1")
     {
-        ExchangeUrl = functionsBaseUrl + "/exchange-launcher-code";
-        ValidateSessionUrl = functionsBaseUrl + "/validate-launcher-session";
-        RevokeSessionUrl = functionsBaseUrl + "/revoke-launcher-session";
+        _exchangeUrl = functionsBaseUrl + "/exchange-launcher-code";
+        _validateSessionUrl = functionsBaseUrl + "/validate-launcher-session";
+        _revokeSessionUrl = functionsBaseUrl + "/revoke-launcher-session";
     }
 
     public void OpenLoginPage()
@@ -50,7 +50,7 @@ public class AuthService : IAuthService
     {
         try
         {
-            var response = await _httpClient.PostAsJsonAsync(ExchangeUrl, new
+            var response = await _httpClient.PostAsJsonAsync(_exchangeUrl, new
             {
                 code
             });
@@ -90,7 +90,7 @@ public class AuthService : IAuthService
 
         try
         {
-            var response = await _httpClient.PostAsJsonAsync(ValidateSessionUrl, new
+            var response = await _httpClient.PostAsJsonAsync(_validateSessionUrl, new
             {
                 session_token = token
             });
@@ -126,7 +126,7 @@ public class AuthService : IAuthService
                 return true;
             }
 
-            var response = await _httpClient.PostAsJsonAsync(RevokeSessionUrl, new
+            var response = await _httpClient.PostAsJsonAsync(_revokeSessionUrl, new
             {
                 session_token = token
             });

@@ -378,51 +378,51 @@ public static class ThemeManager
         double chroma = (1.0 - Math.Abs(2.0 * lightness - 1.0)) * saturation;
         double h = hue / 60.0;
         double x = chroma * (1.0 - Math.Abs(h % 2.0 - 1.0));
-        double red1;
-        double green1;
-        double blue1;
+        double red;
+        double green;
+        double blue;
         if (hue < 60.0)
         {
-            red1 = chroma;
-            green1 = x;
-            blue1 = 0;
+            red = chroma;
+            green = x;
+            blue = 0;
         }
         else if (hue < 120.0)
         {
-            red1 = x;
-            green1 = chroma;
-            blue1 = 0;
+            red = x;
+            green = chroma;
+            blue = 0;
         }
         else if (hue < 180.0)
         {
-            red1 = 0;
-            green1 = chroma;
-            blue1 = x;
+            red = 0;
+            green = chroma;
+            blue = x;
         }
         else if (hue < 240.0)
         {
-            red1 = 0;
-            green1 = x;
-            blue1 = chroma;
+            red = 0;
+            green = x;
+            blue = chroma;
         }
         else if (hue < 300.0)
         {
-            red1 = x;
-            green1 = 0;
-            blue1 = chroma;
+            red = x;
+            green = 0;
+            blue = chroma;
         }
         else
         {
-            red1 = chroma;
-            green1 = 0;
-            blue1 = x;
+            red = chroma;
+            green = 0;
+            blue = x;
         }
         // Shifts every channel so that the average of max and min equals the requested lightness.
         double match = lightness - chroma / 2.0;
         return Color.FromArgb(
             alpha,
-            (byte)Math.Round((red1 + match) * 255.0),
-            (byte)Math.Round((green1 + match) * 255.0),
-            (byte)Math.Round((blue1 + match) * 255.0));
+            (byte)Math.Round((red + match) * 255.0),
+            (byte)Math.Round((green + match) * 255.0),
+            (byte)Math.Round((blue + match) * 255.0));
     }
 }
