@@ -35,14 +35,14 @@ namespace Launcher
 
         #region Services
 
-        public static Launcher.Services.ISettingsService SettingsService { get; private set; } = null!;
-        public static Launcher.Services.IServerListService ServerListService { get; private set; } = null!;
-        public static Launcher.Services.IGameLauncherService GameLauncherService { get; private set; } = null!;
-        public static Launcher.Services.IUpdateService UpdateService { get; private set; } = null!;
-        public static Launcher.Services.IAuthService AuthService { get; private set; } = null!;
-        public static Launcher.Services.ILauncherSessionService LauncherSessionService { get; private set; } = null!;
-        public static Launcher.Services.IBackendAccountService BackendAccountService { get; private set; } = null!;
-        public static Launcher.Services.IServerProcessService ServerProcessService { get; private set; } = null!;
+        public static ISettingsService SettingsService { get; private set; } = null!;
+        public static IServerListService ServerListService { get; private set; } = null!;
+        public static IGameLauncherService GameLauncherService { get; private set; } = null!;
+        public static IUpdateService UpdateService { get; private set; } = null!;
+        public static IAuthService AuthService { get; private set; } = null!;
+        public static ILauncherSessionService LauncherSessionService { get; private set; } = null!;
+        public static IBackendAccountService BackendAccountService { get; private set; } = null!;
+        public static IServerProcessService ServerProcessService { get; private set; } = null!;
 
         #endregion
 
@@ -92,7 +92,7 @@ namespace Launcher
 
             // An elevated helper run of the same executable does its work and exits before the
             // single-instance check, so it never takes the mutex from the running launcher.
-            if (Launcher.Services.DraleDor.DraleDorElevatedEntry.TryRun(e.Args, out var elevatedExitCode))
+            if (DraleDorElevatedEntry.TryRun(e.Args, out var elevatedExitCode))
             {
                 Shutdown(elevatedExitCode);
                 return;

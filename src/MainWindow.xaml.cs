@@ -32,7 +32,7 @@ namespace Launcher
             DataContext = new MainViewModel();
 
             var isDark = App.SettingsService.Current.IsDarkTheme;
-            Services.ThemeManager.ApplyTheme(Application.Current.Resources, isDark);
+            ThemeManager.ApplyTheme(Application.Current.Resources, isDark);
             UpdateThemeToggle(isDark);
         }
 
@@ -42,7 +42,7 @@ namespace Launcher
             App.SettingsService.Current.IsDarkTheme = newIsDark;
             // Saved right away so the choice survives a crash, not only a normal exit.
             App.SettingsService.Save();
-            Services.ThemeManager.ApplyTheme(Application.Current.Resources, newIsDark);
+            ThemeManager.ApplyTheme(Application.Current.Resources, newIsDark);
             UpdateThemeToggle(newIsDark);
         }
 

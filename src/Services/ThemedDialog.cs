@@ -30,7 +30,7 @@ namespace Launcher.Services
             {
                 // Any other button set throws before a window is created, so no dialog is ever
                 // shown for it.
-                throw new System.NotSupportedException(
+                throw new NotSupportedException(
                     "ThemedDialog currently supports OK messages only.");
             }
 

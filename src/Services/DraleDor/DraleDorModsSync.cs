@@ -351,7 +351,7 @@ public sealed class DraleDorModsSync
                 {
                     // Only 503 is retried; other 4xx/5xx codes abort the whole sync through
                     // DraleDorException, which the retry filter rethrows untouched.
-                    if ((int)resp.StatusCode != 503)
+                    if (resp.StatusCode != HttpStatusCode.ServiceUnavailable)
                         throw new DraleDorException($"Не скачан {url}: сервер ответил {(int)resp.StatusCode}.");
                     throw new HttpRequestException("503");
                 }
